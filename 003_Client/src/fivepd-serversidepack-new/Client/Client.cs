@@ -149,6 +149,7 @@ namespace ServicesFivePD
                 blip.Name = "Ambulance"; // the text under the blip on the map will be 'Ambulance'
 
                 doctor.Task.DriveTo(ambo, driveto, 2f, 10f, 4); // makes the Doctor drive the ambulance towards player position
+                arrivedDrive = arrivedPed = startSearch = doctorinseat = arrivedAtVictim = cprdb = finishedCPR = false; // reset states of the previous call
 
                 while (arrivedDrive == false || !doctor.IsInVehicle()) // 2nd validation which makes sure ambulance has actually arrived and the doctor has exited the ambulance
                 {
@@ -173,7 +174,7 @@ namespace ServicesFivePD
 
                     }
 
-                    if (!arrivedDrive && Vector3Extension.DistanceTo(newped.Position, driveto) < 11f)
+                    if (!arrivedDrive && Vector3Extension.DistanceTo(ambo.Position, driveto) < 11f)
                     {
                         ambo.IsSirenSilent = true;
                         arrivedDrive = true;
@@ -217,8 +218,11 @@ namespace ServicesFivePD
                             searchdb = true;
                             restartdb = false;
 
-                            Ped newped1 = (Ped)nearbyPeds[0];
-                            await Continueation(doctor, ambo, newped1);
+                            if (nearbyPeds.Count > 0)
+                            {
+                                Ped newped1 = (Ped)nearbyPeds[0];
+                                await Continueation(doctor, ambo, newped1);
+                            }
 
                             if (nearbyPeds.Count == 0)
                             {
@@ -411,6 +415,7 @@ namespace ServicesFivePD
                     if (nearbyPeds.Count >= 1)
                     {
                         finishedCPR = false;
+                        arrivedAtVictim = cprdb = false; // the next victim is yet to be reached
                         doctor.Task.ClearAllImmediately();
                         await BaseScript.Delay(2000);
                         Ped newped1 = (Ped)nearbyPeds[0];
