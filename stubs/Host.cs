@@ -2,7 +2,6 @@
 // frames that drive every Tick handler and BaseScript.Delay, the entities kept under their handles,
 // what the player presses, and the console where all that the player would see is written.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -28,7 +27,7 @@ namespace Stubs
         static readonly List<Func<Task>> ticks = new List<Func<Task>>();
         static readonly Dictionary<Func<Task>, Task> running = new Dictionary<Func<Task>, Task>();
         static readonly PriorityQueue<TaskCompletionSource, (long, long)> delays = new PriorityQueue<TaskCompletionSource, (long, long)>();
-        static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
+        static readonly Queue<Action> posted = new Queue<Action>();
         static readonly Frames context = new Frames();
         static long sequence;
         static int lastHandle;
@@ -76,7 +75,7 @@ namespace Stubs
             try
             {
                 Now += FrameMs;
-                while (delays.TryPeek(out var delay, out var due) && due.Item1 <= Now) delays.Dequeue().SetResult();
+                while (delays.TryPeek(out _, out var due) && due.Item1 <= Now) delays.Dequeue().SetResult();
                 Drain();
                 foreach (var vehicle in World.GetAllVehicles()) vehicle.Drive(FrameMs);
                 foreach (var tick in ticks.ToArray())
