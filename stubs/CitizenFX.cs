@@ -54,7 +54,7 @@ namespace CitizenFX.Core
         public Model(int hash) { Hash = hash; }
         public Model(uint hash) : this((int)hash) { }
         public int Hash { get; }
-        public Task<bool> Request(int timeout) => Task.FromResult(true); // every model is loaded here
+        public Task<bool> Request(int timeout) { Host.Loaded.Add(Hash); return Task.FromResult(true); } // streamed in at once
     }
 
     public abstract class PoolObject
@@ -192,7 +192,7 @@ namespace CitizenFX.Core
         public void EnterVehicle(Vehicle vehicle, VehicleSeat seat)
         {
             Do(vehicle);
-            ped.SetIntoVehicle(vehicle, seat);
+            if (!ped.IsDead) ped.SetIntoVehicle(vehicle, seat);
         }
 
         public void LeaveVehicle(LeaveVehicleFlags flags = LeaveVehicleFlags.None)
@@ -263,8 +263,9 @@ namespace CitizenFX.Core.Native
         public static bool IsModelAPed(uint model) =>
             Host.ModelNames.TryGetValue((int)model, out var name) && Regex.IsMatch(name, "^(([asgu]|mp)_[mf]_|ig_|cs_|csb_)", RegexOptions.IgnoreCase);
 
+        // As in the game, nothing is created of a model not yet requested: the handle is 0.
         public static int CreateVehicle(uint model, float x, float y, float z, float heading, bool isNetwork, bool netMissionEntity) =>
-            Host.Create("Vehicle", new Vector3(x, y, z), (int)model);
+            Host.Loaded.Contains((int)model) ? Host.Create("Vehicle", new Vector3(x, y, z), (int)model) : 0;
 
         // Seat -2 is the first free seat, from the driver's on.
         public static int CreatePedInsideVehicle(int vehicle, int pedType, uint model, int seat, bool isNetwork, bool scriptHostPed)

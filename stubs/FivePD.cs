@@ -47,8 +47,11 @@ namespace FivePD.API
 
         protected Task<Ped> SpawnPed(PedHash model, Vector3 position) => World.CreatePed(new Model((int)model), position);
 
-        protected Task<Vehicle> SpawnVehicle(VehicleHash model, Vector3 position) =>
-            Task.FromResult(new Vehicle(CreateVehicle((uint)model, position.X, position.Y, position.Z, 0f, true, false)));
+        protected async Task<Vehicle> SpawnVehicle(VehicleHash model, Vector3 position)
+        {
+            await new Model((int)model).Request(1000);
+            return new Vehicle(CreateVehicle((uint)model, position.X, position.Y, position.Z, 0f, true, false));
+        }
     }
 
     public static class Events

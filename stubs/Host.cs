@@ -24,6 +24,7 @@ namespace Stubs
 
         internal static readonly SortedDictionary<int, Dictionary<string, object>> Entities = new SortedDictionary<int, Dictionary<string, object>>();
         internal static readonly Dictionary<int, string> ModelNames = new Dictionary<int, string>();
+        internal static readonly HashSet<int> Loaded = new HashSet<int>();
         static readonly List<Func<Task>> ticks = new List<Func<Task>>();
         static readonly Dictionary<Func<Task>, Task> running = new Dictionary<Func<Task>, Task>();
         static readonly PriorityQueue<TaskCompletionSource, (long, long)> delays = new PriorityQueue<TaskCompletionSource, (long, long)>();
@@ -39,7 +40,7 @@ namespace Stubs
         {
             Now = 0;
             Entities.Clear(); ticks.Clear(); running.Clear(); delays.Clear(); posted.Clear();
-            Log.Clear(); Pressed.Clear(); Forced.Clear(); MenuController.Menus.Clear();
+            Log.Clear(); Loaded.Clear(); Pressed.Clear(); Forced.Clear(); MenuController.Menus.Clear();
             TrafficStop = false;
             Events.OnDutyStatusChange = null;
             World.CurrentDayTime = TimeSpan.FromHours(22);

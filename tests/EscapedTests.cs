@@ -100,11 +100,12 @@ public class EscapedTests
         Assert.All(new[] { main, Spawned(PedHash.Prisoner01SMY), Spawned(PedHash.PrisMuscl01SMY) }, p => Assert.Equal("HandsUp", p.Task.Current));
 
         Host.Run(6_000);
-        Assert.Contains(Host.Log, l => l.Contains("[GUARD"));
-        Assert.Contains(Host.Log, l => l.StartsWith("Dispatch") && l.Contains("Arrest the"));
+        Assert.DoesNotContain(Host.Log, l => l.Contains("[GUARD") || l.StartsWith("Dispatch"));
         Assert.Contains(Host.Ticks, t => t.Method.Name == "threeDialogCheck");
         player.Position = guard.Position + new Vector3(5f, 0f, 0f);
-        Host.Run(6_000);
+        Host.Run(12_000);
+        Assert.Single(Host.Log, l => l.Contains("[GUARD"));
+        Assert.Single(Host.Log, l => l.StartsWith("Dispatch") && l.Contains("Arrest the"));
         Assert.DoesNotContain(Host.Ticks, t => t.Method.Name == "threeDialogCheck");
     }
 

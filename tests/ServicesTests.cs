@@ -98,6 +98,20 @@ public class ServicesTests
     }
 
     [Fact]
+    public void WhenTheDoctorCannotGetBackInTheCallIsDismissedAndALaterCallStillWorks()
+    {
+        Events.OnDutyStatusChange(true).Wait();
+        Host.Pick("Ambulance");
+        Assert.True(Host.Run(600_000, () => Ambulances.Any(a => a.IsSirenSilent)));
+        var doctor = World.GetAllPeds().Single(p => p.Task.Current == "RunTo");
+        Assert.True(Host.Run(5_000, () => doctor.Task.Current == null));
+        doctor.Kill();
+        Assert.True(Host.Run(60_000, () => !Ambulances[0].AttachedBlip.Exists()));
+        Assert.False(doctor.IsInVehicle());
+        Assert.False(Call().IsPersistent);
+    }
+
+    [Fact]
     public void HoldingBackspaceBringsTheAmbulanceToItsStopPointLongBeforeItsDriveWould()
     {
         Events.OnDutyStatusChange(true).Wait();

@@ -26,6 +26,7 @@ public class TrafficStopTests
     [Fact]
     public void ATrafficStopInTheCarForcesNothing()
     {
+        new Model(0).Request(0).Wait();
         player.SetIntoVehicle(new Vehicle(API.CreateVehicle(0, 0f, 0f, 0f, 0f, false, false)), VehicleSeat.Driver);
         Host.TrafficStop = true;
         Host.Run(1_000);

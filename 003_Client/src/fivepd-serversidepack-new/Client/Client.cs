@@ -134,6 +134,7 @@ namespace ServicesFivePD
                 }
 
                 Vector3 spawn = World.GetNextPositionOnStreet(Game.PlayerPed.Position.Around(rnd.Next(1200, 2000))); // sets random location when ambulance will spawn via server
+                await new Model(vehicleHash).Request(500); // requesting vehicleHash the same way before the vehicle is created
                 ambo = new Vehicle(API.CreateVehicle(vehicleHash, spawn.X, spawn.Y, spawn.Z, 0f, false, false)); // creates an vehicle at location X, Y, Z
                 doctor = new Ped(API.CreatePedInsideVehicle(ambo.Handle, 2, pedHash, -2, false, false));
 
@@ -267,6 +268,7 @@ namespace ServicesFivePD
                                 {
                                     CleanUp(newped, doctor, ambo, blip); //force dismiss ped, reset states
                                     startSearch = false;
+                                    break; // the doctor is dismissed, so the call ends without him in the vehicle
                                 }
                             }
 
