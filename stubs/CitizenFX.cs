@@ -244,7 +244,7 @@ namespace CitizenFX.Core.Native
 
     public static class Function
     {
-        public static void Call(Hash hash, params object[] arguments) { } // every model is loaded here
+        public static void Call(Hash hash, params object[] arguments) => Host.Loaded.Add((int)arguments[0]); // REQUEST_MODEL, the one hash called
     }
 
     public static class API
