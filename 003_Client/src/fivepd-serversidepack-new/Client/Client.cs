@@ -222,7 +222,7 @@ namespace ServicesFivePD
                             if (nearbyPeds.Count > 0)
                             {
                                 Ped newped1 = (Ped)nearbyPeds[0];
-                                await Continueation(doctor, ambo, newped1);
+                                await Continuation(doctor, ambo, newped1);
                             }
 
                             if (nearbyPeds.Count == 0)
@@ -282,7 +282,7 @@ namespace ServicesFivePD
 
         }
 
-        async Task Continueation(Ped doctor, Vehicle ambo, Ped newped)
+        async Task Continuation(Ped doctor, Vehicle ambo, Ped newped)
         {
             bool enable = true;
             bool db = false; //do not modify
@@ -421,7 +421,7 @@ namespace ServicesFivePD
                         doctor.Task.ClearAllImmediately();
                         await BaseScript.Delay(2000);
                         Ped newped1 = (Ped)nearbyPeds[0];
-                        await Continueation(doctor, ambo, newped1);
+                        await Continuation(doctor, ambo, newped1);
                     }
                     else
                     {
