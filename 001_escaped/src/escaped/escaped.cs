@@ -74,9 +74,9 @@ namespace escaped.net {
                 Tick -= threeDialogCheck;
             }
             else return;
-            ShowDialog.Invoke("~b~[GUARD~w~: I'm sure glad you boys are here, they tried to take me out! Help me arrest 'em.", 5000, 15f);
+            ShowDialog("~b~[GUARD~w~: I'm sure glad you boys are here, they tried to take me out! Help me arrest 'em.", 5000, 15f);
             await Delay(5000);
-            ShowNetworkedNotification.Invoke("Arrest the ~r~convicts~w~ while the ~b~guard~w~ has you covered. Consider calling a ~g~tow truck~w~ for the ~p~transport vehicle~w~.", "CHAR_CALL911", "CHAR_CALL911", "Dispatch", "Escaped Convicts", 30f, -1);
+            ShowNetworkedNotification("Arrest the ~r~convicts~w~ while the ~b~guard~w~ has you covered. Consider calling a ~g~tow truck~w~ for the ~p~transport vehicle~w~.", "CHAR_CALL911", "CHAR_CALL911", "Dispatch", "Escaped Convicts", 30f, -1);
         }
 
         public async Task checkDistance1() {

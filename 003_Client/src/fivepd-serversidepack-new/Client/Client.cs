@@ -59,7 +59,7 @@ namespace ServicesFivePD
 
                         if (count != Serv.currentlyDispatched.Count)
                         {
-                            int diff = (int)Serv.currentlyDispatched.Count - count;
+                            int diff = Serv.currentlyDispatched.Count - count;
                             if (diff < 2)
                             {
                                 int add = count;
@@ -311,7 +311,7 @@ namespace ServicesFivePD
                         {
                             arrivedVictimdb = true;
                             await BaseScript.Delay(1000);
-                            doctor.Task.RunTo(new Vector3(newped.Position.X, newped.Position.Y, newped.Position.Z));//added this here so doctor runs to, and simutantiously runs CPR (reated to the next line of code)
+                            doctor.Task.RunTo(newped.Position);//added this here so doctor runs to, and simutantiously runs CPR (reated to the next line of code)
                             cprdb = false;
                             finishedCPR = false;
 
@@ -406,7 +406,7 @@ namespace ServicesFivePD
 
                     await BaseScript.Delay(500);
 
-                    nearbyPeds.Remove((object)newped);
+                    nearbyPeds.Remove(newped);
 
                     await BaseScript.Delay(200);
 
