@@ -46,23 +46,23 @@ namespace escaped.net {
         public override void OnStart(Ped player) {
             base.OnStart(player);
             var r = new Random();
-            var scenarios = r.Next(1, 101);
-            if (scenarios < 30) {
+            var scenario = r.Next(1, 101);
+            if (scenario < 30) {
                 scenarioOne(player);
                 Debug.WriteLine("Scenario One.");
                 return;
             }
-            if (scenarios >= 30 && scenarios <= 60) {
+            if (scenario >= 30 && scenario <= 60) {
                 scenarioTwo(player);
                 Debug.WriteLine("Scenario Two.");
                 return;
             }
-            if (scenarios > 60 && scenarios <= 70) {
+            if (scenario > 60 && scenario <= 70) {
                 scenarioThree(player);
                 Debug.WriteLine("Scenario Three.");
                 return;
             }
-            if (scenarios > 70 && scenarios <= 100) {
+            if (scenario > 70 && scenario <= 100) {
                 scenarioFour(player);
                 Debug.WriteLine("Scenario Four.");
                 return;
@@ -321,8 +321,8 @@ namespace escaped.net {
             var rand2 = new Random();
 
             var chosenPed = breakoutPeds[rand.Next(breakoutPeds.Length)];
-            var chosenGuns = breakoutGuns[rand.Next(breakoutGuns.Length)];
-            var chosenVehs = breakoutVehs[rand.Next(breakoutVehs.Length)];
+            var chosenGun = breakoutGuns[rand.Next(breakoutGuns.Length)];
+            var chosenVeh = breakoutVehs[rand.Next(breakoutVehs.Length)];
 
             SetVehicleEngineHealth(pbus.Handle, 3.0f);
             SetVehicleDoorOpen(pbus.Handle, 1, false, false);
@@ -335,14 +335,14 @@ namespace escaped.net {
            bo4 = await SpawnPed(chosenPed, new Vector3(Location.X + 7f, Location.Y, Location.Z));
            bo5 = await SpawnPed(chosenPed, new Vector3(Location.X + 7f, Location.Y, Location.Z));
 
-           bov1 = await SpawnVehicle(chosenVehs, new Vector3(Location.X + 15f, Location.Y + 10f, Location.Z));
-           bov2 = await SpawnVehicle(chosenVehs, new Vector3(Location.X + 10f, Location.Y + 15, Location.Z));
+           bov1 = await SpawnVehicle(chosenVeh, new Vector3(Location.X + 15f, Location.Y + 10f, Location.Z));
+           bov2 = await SpawnVehicle(chosenVeh, new Vector3(Location.X + 10f, Location.Y + 15, Location.Z));
 
-            bo1.Weapons.Give(chosenGuns, 500, true, true);
-            bo2.Weapons.Give(chosenGuns, 500, true, true);
-            bo3.Weapons.Give(chosenGuns, 500, true, true);
-            bo4.Weapons.Give(chosenGuns, 500, true, true);
-            bo5.Weapons.Give(chosenGuns, 500, true, true);
+            bo1.Weapons.Give(chosenGun, 500, true, true);
+            bo2.Weapons.Give(chosenGun, 500, true, true);
+            bo3.Weapons.Give(chosenGun, 500, true, true);
+            bo4.Weapons.Give(chosenGun, 500, true, true);
+            bo5.Weapons.Give(chosenGun, 500, true, true);
 
             bo1.Accuracy = 18;
             bo2.Accuracy = 18;
